@@ -33,7 +33,6 @@ namespace ModelReplacement
             if (model == null)
             {
                 Plugin.Log?.LogError($"[WuWa] no model for suit '{suit}'");
-                return model;
             }
             return model;
         }
