@@ -215,11 +215,11 @@ namespace ModelReplacement
 
                 // Each rig gets its own bone factors. The capsule objects are shared, so their
                 // per-frame cache is shared too.
-                var @set = new WuWaCapsuleSet { Capsules = caps, ModelRoot = model.transform, Cloth = cloth };
-                @set.Ones = new float[caps.Length];
-                for (int i = 0; i < caps.Length; i++) @set.Ones[i] = 1f;
-                RestFactors(@set, rig, preset);
-                foreach (var arr in @set.BoneFactor.Values)
+                var set = new WuWaCapsuleSet { Capsules = caps, ModelRoot = model.transform, Cloth = cloth };
+                set.Ones = new float[caps.Length];
+                for (int i = 0; i < caps.Length; i++) set.Ones[i] = 1f;
+                RestFactors(set, rig, preset);
+                foreach (var arr in set.BoneFactor.Values)
                     foreach (var f in arr)
                     {
                         if (f <= 0.05f) freeBones++;
@@ -228,7 +228,7 @@ namespace ModelReplacement
                 // This drops the rig's own colliders. The patch finds the set only through this
                 // exact list instance.
                 rig.colliders = new List<Collider> { dummyCol };
-                JiggleCollisionPatch.Sets.Add(rig.colliders, @set);
+                JiggleCollisionPatch.Sets.Add(rig.colliders, set);
                 if (cloth) clothRigs++; else hairRigs++;
             }
 
