@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx;
@@ -129,12 +130,12 @@ namespace ModelReplacement
     public static class WuWaCharacters
     {
         // Suit display name -> bundle/model name; Order keeps the suits.txt order.
-        public static readonly System.Collections.Generic.Dictionary<string, string> Suits =
-            new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        public static readonly Dictionary<string, string> Suits =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Holds display names only, each once, in first-seen file order.
         /// </summary>
-        public static readonly System.Collections.Generic.List<string> Order = new System.Collections.Generic.List<string>();
+        public static readonly List<string> Order = new List<string>();
 
         /// <summary>
         /// Folder of the plugin DLL. suits.txt, bundles/ and colliders/ are all resolved against
@@ -146,8 +147,8 @@ namespace ModelReplacement
         /// Keyed by model name. A bundle stays loaded and is reused, because Unity will not load a
         /// second copy of a bundle that is already loaded.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, AssetBundle> loaded =
-            new System.Collections.Generic.Dictionary<string, AssetBundle>();
+        private static readonly Dictionary<string, AssetBundle> loaded =
+            new Dictionary<string, AssetBundle>();
 
         /// <summary>
         /// Lines read "Display = model", e.g. "Changli = changli", which needs

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using JigglePhysics;
@@ -68,8 +69,8 @@ namespace ModelReplacement
         /// Keyed by the identity of the rig's collider list, not its contents. The entry goes away
         /// with the list, so destroyed models leave nothing behind.
         /// </summary>
-        internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<List<Collider>, WuWaCapsuleSet> Sets =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<List<Collider>, WuWaCapsuleSet>();
+        internal static readonly ConditionalWeakTable<List<Collider>, WuWaCapsuleSet> Sets =
+            new ConditionalWeakTable<List<Collider>, WuWaCapsuleSet>();
 
         /// <summary>
         /// Reads the parent bone's private workingPosition, which the midpoint pass needs.
